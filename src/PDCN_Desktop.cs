@@ -216,7 +216,7 @@ sealed class LocalServer : IDisposable {
         process.ErrorDataReceived += delegate(object sender, DataReceivedEventArgs line) { };
         // If the process exits before the ready line, the waiter fails. After ready is set, exit
         // only raises Exited.
-        process.Exited += delegate(object sender, EventArgs args) { ready.TrySetException(new InvalidOperationException("无法启动 PDCN 本机服务。")); if (Exited != null) Exited(this, args); };
+        process.Exited += delegate(object sender, EventArgs args) { if (!ready.TrySetException(new InvalidOperationException("无法启动 PDCN 本机服务。")) && Exited != null) Exited(this, args); };
     }
 
     internal static LocalServer Start(LaunchOptions options) {
