@@ -97,7 +97,7 @@ sealed class DesktopWindow : Form {
         if (options.SmokeReport != null) { ShowInTaskbar = false; Opacity = 0; }
         browser = new WebView2 { Dock = DockStyle.Fill }; startup = new Label { Dock = DockStyle.Fill, Text = "正在打开 PDCN…", TextAlign = ContentAlignment.MiddleCenter };
         // The label covers the browser until the first page has loaded.
-        this.Controls.Add(browser); this.Controls.Add(startup); startup.BringToFront();
+        Controls.Add(browser); Controls.Add(startup); startup.BringToFront();
         Shown += Start;
     }
 
